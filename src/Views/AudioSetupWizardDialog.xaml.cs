@@ -423,7 +423,7 @@ namespace TheBoardOfEarrape.Views
         }
 
         // ---- helpers ------------------------------------------------------------
-        private static float ComputePeak(byte[] buffer, int bytes, WaveFormat fmt)
+        internal static float ComputePeak(byte[] buffer, int bytes, WaveFormat fmt)
         {
             float peak = 0f;
             // Handles 32-bit IEEE float and 16-bit PCM; any other format reports no peak.

@@ -304,10 +304,3 @@ public partial class RecordingAssignDialog : Window, INotifyPropertyChanged
     private void OnPC([CallerMemberName] string? p = null) =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
 }
-
-public sealed class PadHotkeyRow
-{
-    public TheBoardOfEarrape.Models.HotkeyBinding Binding { get; }
-    public string Title { get; }
-    public PadHotkeyRow(TheBoardOfEarrape.Models.HotkeyBinding b, string title) { Binding = b; Title = title; }
-}

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Threading;
+using NAudio;
+using NAudio.Midi;
+using TheBoardOfEarrape.Models;
+
+namespace TheBoardOfEarrape.Services;
+
+/// <summary>
+/// One MIDI input through winmm. A note-on goes to CaptureHandler while one is set (Settings'
+/// capture overlay), otherwise to the binding whose MidiNote it is. MIDI control is part of the
+/// licence: without a valid one no input opens.
+/// </summary>
+public sealed class MidiService : IDisposable
+{
+    private readonly Func<bool> licensed;
+    private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+    private MidiIn? input;
+
+    public MidiService(Func<bool> licensed) => this.licensed = licensed;
+
+    /// <summary>Takes the next note number instead of the bindings while set.</summary>
+    public Action<int>? CaptureHandler { get; set; }
+
+    public IReadOnlyList<HotkeyBinding> Bindings { get; set; } = Array.Empty<HotkeyBinding>();
+
+    /// <summary>The open input's name, or null when none is open.</summary>
+    public string? ActiveDeviceName { get; private set; }
+
+    /// <summary>A binding's note was played; raised on the UI thread.</summary>
+    public event Action<HotkeyBinding>? ActionRequested;
+
+    public List<string> ListInputDevices()
+        => Enumerable.Range(0, MidiIn.NumberOfDevices).Select(i => MidiIn.DeviceInfo(i).ProductName).ToList();
+
+    /// <summary>Opens the named input in place of the one open before.</summary>
+    public void Open(string name)
+    {
+        Close();
+        if (!licensed()) return;
+        int index = ListInputDevices().IndexOf(name);
+        if (index < 0) return;
+        try
+        {
+            input = new MidiIn(index);
+            input.MessageReceived += OnMessage;
+            input.Start();
+            ActiveDeviceName = name;
+        }
+        // Another program may hold the device.
+        catch (MmException) { Close(); }
+    }
+
+    public void Close()
+    {
+        input?.Dispose();
+        input = null;
+        ActiveDeviceName = null;
+    }
+
+    public void Dispose() => Close();
+
+    private void OnMessage(object? sender, MidiInMessageEventArgs e)
+    {
+        // Many devices send a note-off as a note-on with velocity 0.
+        if (e.MidiEvent is not NoteOnEvent { Velocity: > 0 } noteOn) return;
+        int note = noteOn.NoteNumber;
+        dispatcher.InvokeAsync(() =>
+        {
+            if (CaptureHandler is { } capture)
+            {
+                capture(note);
+                return;
+            }
+            var binding = Bindings.FirstOrDefault(b => b.MidiNote == note);
+            if (binding != null) ActionRequested?.Invoke(binding);
+        });
+    }
+}
