@@ -7,12 +7,11 @@ namespace TheBoardOfEarrape.Tests;
 /// <summary>Audio files the tests make for themselves, in a folder of their own.</summary>
 internal static class TestAudio
 {
-    public static string NewFolder()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "earrape-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+    private static readonly string Root = Path.Combine(Path.GetTempPath(), "earrape-tests-" + Environment.ProcessId);
+
+    static TestAudio() => AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     public static string Write(string path, WaveFormat format, float[] samples)
     {

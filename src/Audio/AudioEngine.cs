@@ -77,17 +77,17 @@ public sealed class AudioEngine : IDisposable
             AddInput(new TrackingVolumeSampleProvider(gate, micVolume));
         }
         if (OpenInput(secondInputId) is { } second) AddInput(second);
-        if (CreateMonitorOutput(monitorId) is { } monitor) Play(monitor, MonitorMix);
-        var cable = OpenDevice(cableId, DataFlow.Render) ?? OpenDevice(VirtualCableDetector.FindCableInput()?.Id, DataFlow.Render);
-        if (cable != null) Play(new WasapiOut(cable, AudioClientShareMode.Shared, true, 50), CableMix);
+        Play(() => CreateMonitorOutput(monitorId), MonitorMix);
+        Play(() => CreateOutput(OpenDevice(cableId, DataFlow.Render)
+                                ?? OpenDevice(VirtualCableDetector.FindCableInput()?.Id, DataFlow.Render)), CableMix);
     }
 
     /// <summary>The monitor device (the configured one, else the default), ready to play; null when there is none.</summary>
     public static IWavePlayer? CreateMonitorOutput(string? monitorId)
-    {
-        var device = OpenDevice(monitorId, DataFlow.Render) ?? DeviceEnumerator.GetDefault(DataFlow.Render);
-        return device == null ? null : new WasapiOut(device, AudioClientShareMode.Shared, true, 50);
-    }
+        => CreateOutput(OpenDevice(monitorId, DataFlow.Render) ?? DeviceEnumerator.GetDefault(DataFlow.Render));
+
+    private static IWavePlayer? CreateOutput(MMDevice? device)
+        => device == null ? null : new WasapiOut(device, AudioClientShareMode.Shared, true, 50);
 
     public void Stop()
     {
@@ -140,28 +140,33 @@ public sealed class AudioEngine : IDisposable
             if (voices.TryGetValue(voice.PadId, out var playing)) playing.Remove(voice);
     }
 
-    private void Play(IWavePlayer output, ISampleProvider mix)
+    private void Play(Func<IWavePlayer?> open, ISampleProvider mix)
     {
+        IWavePlayer? output = null;
         try
         {
+            output = open();
+            if (output == null) return;
             output.Init(mix.ToWaveProvider());
             output.Play();
             devices.Add(output);
         }
-        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or ArgumentException or InvalidOperationException)
+        // Whatever a device fails with, its part stays silent and the rest goes on.
+        catch (Exception)
         {
-            output.Dispose();
+            output?.Dispose();
         }
     }
 
     /// <summary>A capture device as a source in the mixers' format, or null when it is missing or won't start.</summary>
     private ISampleProvider? OpenInput(string? id)
     {
-        var device = OpenDevice(id, DataFlow.Capture);
-        if (device == null) return null;
-        var capture = new WasapiCapture(device, false, 50);
+        WasapiCapture? capture = null;
         try
         {
+            var device = OpenDevice(id, DataFlow.Capture);
+            if (device == null) return null;
+            capture = new WasapiCapture(device, false, 50);
             // The shared-mode format is extensible float, which NAudio's converters don't take; the
             // plain float tag describes the same samples.
             capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(capture.WaveFormat.SampleRate, capture.WaveFormat.Channels);
@@ -179,9 +184,9 @@ public sealed class AudioEngine : IDisposable
             if (source.WaveFormat.SampleRate != Format.SampleRate) source = new WdlResamplingSampleProvider(source, Format.SampleRate);
             return source;
         }
-        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or ArgumentException or InvalidOperationException)
+        catch (Exception)
         {
-            capture.Dispose();
+            capture?.Dispose();
             return null;
         }
     }

@@ -30,7 +30,8 @@ public static class ConfigService
             if (File.Exists(ConfigPath))
                 return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigPath), Json) ?? new AppConfig();
         }
-        catch (Exception e) when (e is JsonException or IOException) { }
+        // A damaged file (bad JSON, a colour that does not parse, no access) gives the defaults too.
+        catch (Exception) { }
         return new AppConfig();
     }
 

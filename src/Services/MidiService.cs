@@ -55,6 +55,7 @@ public sealed class MidiService : IDisposable
 
     public void Close()
     {
+        input?.Stop();
         input?.Dispose();
         input = null;
         ActiveDeviceName = null;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using NAudio.CoreAudioApi;
@@ -51,7 +50,8 @@ public sealed class Recorder : IDisposable
             capture.StartRecording();
             return true;
         }
-        catch (Exception e) when (e is COMException or InvalidOperationException or ArgumentException or IOException)
+        // Whatever the device or the folder fails with, no take starts.
+        catch (Exception)
         {
             writer?.Dispose();
             writer = null;
