@@ -49,11 +49,12 @@ public class AudioEngineTests
         TestAudio.Read(engine.MonitorMix, Buffer);
 
         engine.Trigger(pad, sound, PlaybackMode.PlayPause, () => 1f, 20);
-        var fade = TestAudio.Read(engine.MonitorMix, Buffer);
+        var fade = TestAudio.Read(engine.MonitorMix, Buffer * 2);
 
-        // The first 10 ms of the 20 ms ramp, then silence once it has run out.
+        // The whole 20 ms ramp down to silence, then nothing more.
         Assert.Equal(0.8f, fade[0], 4);
-        Assert.Equal(0.4f, fade[Buffer - 1], 2);
+        Assert.Equal(0.4f, fade[Buffer], 2);
+        Assert.Equal(0f, fade[^1], 3);
         Assert.All(TestAudio.Read(engine.MonitorMix, Buffer), s => Assert.Equal(0f, s));
         Assert.False(engine.IsPlaying(pad));
 

@@ -67,11 +67,8 @@ public sealed class FadeOutSampleProvider : ISampleProvider
             }
         }
 
-        if (remainingSamples == 0)
-        {
-            done = true;
-            return 0; // EOS
-        }
+        // The buffer that finishes the ramp still carries its tail; the next Read reports EOS.
+        if (remainingSamples == 0) done = true;
         return read;
     }
 }
