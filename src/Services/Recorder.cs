@@ -40,7 +40,7 @@ public sealed class Recorder : IDisposable
             capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(capture.WaveFormat.SampleRate, capture.WaveFormat.Channels);
             Directory.CreateDirectory(folder);
             var format = capture.WaveFormat;
-            var w = writer = new WaveFileWriter(Path.Combine(folder, $"rec_{DateTime.Now:yyyyMMdd_HHmmss}.wav"), format);
+            var w = writer = new WaveFileWriter(Path.Combine(folder, $"rec_{DateTime.Now:yyyyMMdd_HHmmssfff}.wav"), format);
             capture.DataAvailable += (_, e) =>
             {
                 w.Write(e.Buffer, 0, e.BytesRecorded);
