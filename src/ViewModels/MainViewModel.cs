@@ -150,11 +150,18 @@ public partial class MainViewModel : ObservableObject
     {
         Rows = Math.Clamp(rows, 1, MaxRows);
         Cols = Math.Clamp(cols, 1, MaxCols);
+        // A pad already on the grid keeps its view model, so a resize does not decode its sound again.
+        var current = Pads.ToList();
         Pads.Clear();
         for (int i = 0; i < Rows * Cols; i++)
         {
-            var pad = new PadViewModel(this, i < source.Count ? source[i] : new PadButton());
-            pad.LoadSound();
+            var button = i < source.Count ? source[i] : new PadButton();
+            var pad = current.FirstOrDefault(p => p.Pad == button);
+            if (pad == null)
+            {
+                pad = new PadViewModel(this, button);
+                pad.LoadSound();
+            }
             Pads.Add(pad);
         }
         AssignTargetIndex = Math.Min(AssignTargetIndex, Pads.Count - 1);
