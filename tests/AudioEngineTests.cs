@@ -95,6 +95,24 @@ public class AudioEngineTests
     }
 
     [Fact]
+    public void Stop_fades_out_every_voice_of_its_pad_and_starts_nothing_on_a_silent_one()
+    {
+        var engine = Engine();
+        Guid spam = Guid.NewGuid(), silent = Guid.NewGuid();
+        var sound = Sound(0.2f, 1);
+        engine.Trigger(spam, sound, PlaybackMode.Spam, () => 1f, 5);
+        engine.Trigger(spam, sound, PlaybackMode.Spam, () => 1f, 5);
+
+        engine.StopPad(spam);
+        engine.StopPad(silent);
+        TestAudio.Read(engine.MonitorMix, Buffer);
+
+        Assert.All(TestAudio.Read(engine.MonitorMix, Buffer), s => Assert.Equal(0f, s));
+        Assert.False(engine.IsPlaying(spam));
+        Assert.False(engine.IsPlaying(silent));
+    }
+
+    [Fact]
     public void A_sound_that_plays_to_its_end_reports_the_end_once()
     {
         var chain = new TrackingSampleProvider(new FadeOutSampleProvider(new CachedSoundSampleProvider(Sound(0.5f, 0.01))));

@@ -127,6 +127,14 @@ public sealed class AudioEngine : IDisposable
         lock (voices) return voices.TryGetValue(padId, out var playing) && playing.Count > 0;
     }
 
+    /// <summary>Fades out the pad's playing voices over its fade time, and starts nothing.</summary>
+    public void StopPad(Guid padId)
+    {
+        lock (voices)
+            if (voices.TryGetValue(padId, out var playing))
+                foreach (var voice in playing) voice.FadeOut();
+    }
+
     /// <summary>Fades out every playing voice over its pad's fade time.</summary>
     public void StopAll()
     {

@@ -97,7 +97,8 @@ public static class WaveCropper
         if (endOffset <= startOffset) endOffset = Math.Min(totalBytes, startOffset + blockAlign);
 
         using var writer = new WaveFileWriter(outPath, fmt);
-        var buf = new byte[64 * 1024];
+        // WaveFileReader reads whole blocks only, so the buffer holds a whole number of them.
+        var buf = new byte[64 * 1024 / blockAlign * blockAlign];
 
         // Copy first 0..start region.
         reader.Position = 0;
@@ -235,8 +236,9 @@ public static class WaveCropper
         reader.Position = startOffset;
         using var writer = new WaveFileWriter(outPath, fmt);
 
-        // 64KB chunk — fast, memory-bounded regardless of source size.
-        const int chunk = 64 * 1024;
+        // About 64KB, a whole number of blocks, since WaveFileReader reads whole blocks only —
+        // fast, memory-bounded regardless of source size.
+        var chunk = 64 * 1024 / blockAlign * blockAlign;
         var buf = new byte[chunk];
         var remaining = endOffset - startOffset;
 

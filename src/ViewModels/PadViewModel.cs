@@ -41,8 +41,12 @@ public partial class PadViewModel : ObservableObject
         NotifyConfigChanged();
     }
 
+    /// <summary>Fades out the pad's playing voices.</summary>
+    public void Stop() => main.Engine.StopPad(Pad.Id);
+
     public void Clear()
     {
+        Stop();
         Pad = new PadButton();
         sound = null;
         NotifyConfigChanged();
