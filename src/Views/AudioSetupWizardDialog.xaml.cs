@@ -155,9 +155,12 @@ namespace TheBoardOfEarrape.Views
             // Mic: the configured input device.
             var mic = DeviceEnumerator.GetById(vm.Config.InputMicId, DataFlow.Capture)
                       ?? throw new InvalidOperationException(LocalizationService.T("MixCheck.MicNotFound"));
-            // Shared-mode capture with a 50 ms buffer; each writer uses the device's own format,
-            // so the two files may differ in rate and channel count.
+            // Shared-mode capture with a 50 ms buffer; each writer uses the device's own rate and
+            // channel count, so the two files may differ in those. The shared-mode format is
+            // extensible float, which ComputePeak and AudioFileReader don't take; the plain float
+            // tag describes the same samples.
             micCapture = new WasapiCapture(mic, false, 50);
+            micCapture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(micCapture.WaveFormat.SampleRate, micCapture.WaveFormat.Channels);
             micWriter = new WaveFileWriter(micPath, micCapture.WaveFormat);
             micCapture.DataAvailable += (_, ea) => OnMicData(ea);
             micCapture.StartRecording();
@@ -169,6 +172,7 @@ namespace TheBoardOfEarrape.Views
             // Loopback records whatever the render device plays, so pads triggered from MiniPads
             // and any other system audio on that device end up in board.wav.
             boardCapture = new WasapiLoopbackCapture(monitor);
+            boardCapture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(boardCapture.WaveFormat.SampleRate, boardCapture.WaveFormat.Channels);
             boardWriter = new WaveFileWriter(boardPath, boardCapture.WaveFormat);
             boardCapture.DataAvailable += (_, ea) => OnBoardData(ea);
             boardCapture.StartRecording();
@@ -259,9 +263,9 @@ namespace TheBoardOfEarrape.Views
                 var micTracked = new TrackingVolumeSampleProvider(micAdapted, () => liveMicVol);
                 var boardTracked = new TrackingVolumeSampleProvider(boardAdapted, () => liveBoardVol);
 
-                // ReadFully keeps the mixer returning full buffers of silence after both inputs
-                // end, so the output would not reach its end on its own.
-                var mixer = new MixingSampleProvider(target) { ReadFully = true };
+                // Without ReadFully the mixer ends once both inputs end, so the output stops and
+                // PlaybackStopped starts the next pass of the loop.
+                var mixer = new MixingSampleProvider(target);
                 mixer.AddMixerInput(micTracked);
                 mixer.AddMixerInput(boardTracked);
 
@@ -306,19 +310,11 @@ namespace TheBoardOfEarrape.Views
 
         private void OnPlaybackFinishedThenLoop(object? sender, StoppedEventArgs e)
         {
-            // Loop preview until user stops - restart the engine from position 0.
+            // Loop preview until user stops - rebuild the chain from position 0, since the mixer
+            // has dropped its ended inputs.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (playbackOut == null) return;
-                try
-                {
-                    // Rewinding the file readers rewinds the whole chain, since every later stage
-                    // pulls from them.
-                    if (micReader != null) micReader.Position = 0;
-                    if (boardReader != null) boardReader.Position = 0;
-                    playbackOut.Play();
-                }
-                catch { StopPlayback(); }
+                if (playbackOut != null) StartPlayback();
             }));
         }
 

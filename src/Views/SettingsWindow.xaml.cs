@@ -663,6 +663,13 @@ namespace TheBoardOfEarrape.Views
         private void OnLaunchMixCheck(object sender, RoutedEventArgs e)
         {
             var dlg = new AudioSetupWizardDialog(main);
+            // The mix check's Apply writes the main view model's volumes; Settings takes them over,
+            // so its own Apply does not write back the values it copied when it opened.
+            dlg.Closed += (_, _) =>
+            {
+                MicVolume = main.MicVolume;
+                SoundboardVolume = main.SoundboardVolume;
+            };
             // The dialog is owned by the main window only when that window is loaded; it opens
             // modeless, so the settings dialog stays usable.
             var owner = Application.Current?.MainWindow;
