@@ -12,14 +12,26 @@ namespace TheBoardOfEarrape.Services;
 /// One MIDI input through winmm. A note-on goes to CaptureHandler while one is set (Settings'
 /// capture overlay), otherwise to the binding whose MidiNote it is. MIDI control is part of the
 /// licence: without a valid one no input opens.
+///
+/// While no device is named, auto-find opens the first input there is whenever none is open,
+/// checking again each second, so a device plugged in later is found too.
 /// </summary>
 public sealed class MidiService : IDisposable
 {
     private readonly Func<bool> licensed;
     private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+    private readonly DispatcherTimer autoFind;
     private MidiIn? input;
+    private bool auto = true;
 
-    public MidiService(Func<bool> licensed) => this.licensed = licensed;
+    public MidiService(Func<bool> licensed)
+    {
+        this.licensed = licensed;
+        autoFind = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) =>
+        {
+            if (auto && input == null && MidiIn.NumberOfDevices > 0) Open(null);
+        }, dispatcher);
+    }
 
     /// <summary>Takes the next note number instead of the bindings while set.</summary>
     public Action<int>? CaptureHandler { get; set; }
@@ -35,12 +47,17 @@ public sealed class MidiService : IDisposable
     public List<string> ListInputDevices()
         => Enumerable.Range(0, MidiIn.NumberOfDevices).Select(i => MidiIn.DeviceInfo(i).ProductName).ToList();
 
-    /// <summary>Opens the named input in place of the one open before.</summary>
-    public void Open(string name)
+    /// <summary>
+    /// Opens the named input in place of the one open before; no name hands over to auto-find,
+    /// which opens the first input there is. Naming a device ends auto-find.
+    /// </summary>
+    public void Open(string? name)
     {
-        Close();
+        CloseInput();
+        auto = string.IsNullOrEmpty(name);
         if (!licensed()) return;
-        int index = ListInputDevices().IndexOf(name);
+        if (auto) name = ListInputDevices().FirstOrDefault();
+        int index = name == null ? -1 : ListInputDevices().IndexOf(name);
         if (index < 0) return;
         try
         {
@@ -50,10 +67,17 @@ public sealed class MidiService : IDisposable
             ActiveDeviceName = name;
         }
         // Another program may hold the device.
-        catch (MmException) { Close(); }
+        catch (MmException) { CloseInput(); }
     }
 
+    /// <summary>Closes the input; auto-find takes over until a device is named.</summary>
     public void Close()
+    {
+        CloseInput();
+        auto = true;
+    }
+
+    private void CloseInput()
     {
         input?.Stop();
         input?.Dispose();
@@ -61,7 +85,11 @@ public sealed class MidiService : IDisposable
         ActiveDeviceName = null;
     }
 
-    public void Dispose() => Close();
+    public void Dispose()
+    {
+        autoFind.Stop();
+        Close();
+    }
 
     private void OnMessage(object? sender, MidiInMessageEventArgs e)
     {

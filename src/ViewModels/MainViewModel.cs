@@ -251,13 +251,8 @@ public partial class MainViewModel : ObservableObject
         Midi.Bindings = Config.Hotkeys;
     }
 
-    /// <summary>Opens the configured MIDI input, or the first there is when none is chosen; MidiService keeps it closed without a valid licence.</summary>
-    public void ApplyMidiConfig()
-    {
-        var name = string.IsNullOrEmpty(Config.MidiDeviceName) ? Midi.ListInputDevices().FirstOrDefault() : Config.MidiDeviceName;
-        if (name == null) Midi.Close();
-        else Midi.Open(name);
-    }
+    /// <summary>Opens the configured MIDI input, or finds one automatically when none is chosen; MidiService keeps it closed without a valid licence.</summary>
+    public void ApplyMidiConfig() => Midi.Open(Config.MidiDeviceName);
 
     private void RunAction(HotkeyBinding binding)
     {
