@@ -175,9 +175,7 @@ public sealed class AudioEngine : IDisposable
             var device = OpenDevice(id, DataFlow.Capture);
             if (device == null) return null;
             capture = new WasapiCapture(device, false, 50);
-            // The shared-mode format is extensible float, which NAudio's converters don't take; the
-            // plain float tag describes the same samples.
-            capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(capture.WaveFormat.SampleRate, capture.WaveFormat.Channels);
+            UsePlainFloat(capture);
             var buffer = new BufferedWaveProvider(capture.WaveFormat)
             {
                 DiscardOnBufferOverflow = true,
@@ -198,6 +196,13 @@ public sealed class AudioEngine : IDisposable
             return null;
         }
     }
+
+    /// <summary>
+    /// The shared-mode capture format is extensible float, which NAudio's converters,
+    /// AudioFileReader and ComputePeak don't take; the plain float tag describes the same samples.
+    /// </summary>
+    internal static void UsePlainFloat(WasapiCapture capture)
+        => capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(capture.WaveFormat.SampleRate, capture.WaveFormat.Channels);
 
     private void AddInput(ISampleProvider input)
     {

@@ -35,9 +35,7 @@ public sealed class Recorder : IDisposable
                 : DeviceEnumerator.GetById(monitorId ?? "", DataFlow.Render) ?? DeviceEnumerator.GetDefault(DataFlow.Render);
             if (device == null) return false;
             capture = source == RecordSource.Voice ? new WasapiCapture(device, false, 50) : new WasapiLoopbackCapture(device);
-            // The shared-mode format is extensible float, which AudioFileReader can't open; the plain
-            // float tag describes the same samples.
-            capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(capture.WaveFormat.SampleRate, capture.WaveFormat.Channels);
+            AudioEngine.UsePlainFloat(capture);
             Directory.CreateDirectory(folder);
             var format = capture.WaveFormat;
             var w = writer = new WaveFileWriter(Path.Combine(folder, $"rec_{DateTime.Now:yyyyMMdd_HHmmssfff}.wav"), format);

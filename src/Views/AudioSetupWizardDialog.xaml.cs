@@ -156,11 +156,9 @@ namespace TheBoardOfEarrape.Views
             var mic = DeviceEnumerator.GetById(vm.Config.InputMicId, DataFlow.Capture)
                       ?? throw new InvalidOperationException(LocalizationService.T("MixCheck.MicNotFound"));
             // Shared-mode capture with a 50 ms buffer; each writer uses the device's own rate and
-            // channel count, so the two files may differ in those. The shared-mode format is
-            // extensible float, which ComputePeak and AudioFileReader don't take; the plain float
-            // tag describes the same samples.
+            // channel count as plain float, so the two files may differ in rate and channel count.
             micCapture = new WasapiCapture(mic, false, 50);
-            micCapture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(micCapture.WaveFormat.SampleRate, micCapture.WaveFormat.Channels);
+            AudioEngine.UsePlainFloat(micCapture);
             micWriter = new WaveFileWriter(micPath, micCapture.WaveFormat);
             micCapture.DataAvailable += (_, ea) => OnMicData(ea);
             micCapture.StartRecording();
@@ -172,7 +170,7 @@ namespace TheBoardOfEarrape.Views
             // Loopback records whatever the render device plays, so pads triggered from MiniPads
             // and any other system audio on that device end up in board.wav.
             boardCapture = new WasapiLoopbackCapture(monitor);
-            boardCapture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(boardCapture.WaveFormat.SampleRate, boardCapture.WaveFormat.Channels);
+            AudioEngine.UsePlainFloat(boardCapture);
             boardWriter = new WaveFileWriter(boardPath, boardCapture.WaveFormat);
             boardCapture.DataAvailable += (_, ea) => OnBoardData(ea);
             boardCapture.StartRecording();
