@@ -137,12 +137,20 @@ namespace TheBoardOfEarrape.Views
             CountdownText.Text = LocalizationService.T("MixCheck.Countdown");
             RecordHint.Text = LocalizationService.T("MixCheck.SpeakAndPlay");
             StopBtn.IsEnabled = true;
-            // On failure the wizard returns to the intro step with the message shown; any capture
-            // already started before the throw stays open until FinishRecording or OnClosing
-            // disposes it.
+            // On failure the wizard closes any capture and file already opened before the throw, so
+            // a second Start can open them again, and returns to the intro step with the message
+            // shown.
             try { StartCapture(); }
             catch (Exception ex)
             {
+                try { micCapture?.Dispose(); } catch { }
+                try { boardCapture?.Dispose(); } catch { }
+                try { micWriter?.Dispose(); } catch { }
+                try { boardWriter?.Dispose(); } catch { }
+                micCapture = null;
+                boardCapture = null;
+                micWriter = null;
+                boardWriter = null;
                 EngineWarning = LocalizationService.T("MixCheck.CaptureFailedFmt", ex.Message);
                 StepRecord.Visibility = Visibility.Collapsed;
                 StepIntro.Visibility = Visibility.Visible;

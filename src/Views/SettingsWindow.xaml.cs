@@ -659,6 +659,22 @@ namespace TheBoardOfEarrape.Views
             Close();
         }
 
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            // The title bar's close button leaves DialogResult unset; it cancels like the Cancel
+            // button, so no capture handler stays on the live services and the live language and
+            // MIDI device go back to the saved ones.
+            if (DialogResult == null)
+            {
+                CancelCapture();
+                CancelMidiCapture();
+                if (SelectedLanguage != initialLanguage)
+                    LocalizationService.SetCulture(initialLanguage);
+                main.ApplyMidiConfig();
+            }
+            base.OnClosing(e);
+        }
+
         /// <summary>Opens the mix-check / wizard window (non-modal).</summary>
         private void OnLaunchMixCheck(object sender, RoutedEventArgs e)
         {
