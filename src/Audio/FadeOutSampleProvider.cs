@@ -34,11 +34,11 @@ public sealed class FadeOutSampleProvider : ISampleProvider
         if (fading || done) return; // idempotent
         // This is samples per second across all channels. For example, 48000 Hz × 2 = 96000, so a
         // 500 ms fade spans 48000 samples.
-        int channels = WaveFormat.SampleRate * WaveFormat.Channels;
+        int samplesPerSecond = WaveFormat.SampleRate * WaveFormat.Channels;
         // Use sample counts so the linear ramp is exact-on-the-sample
         // rather than approximate-per-buffer. Avoids the audible "step"
         // you'd get from a buffer-rate gain ramp on small buffers.
-        totalSamples = Math.Max(1, durationMs * channels / 1000);
+        totalSamples = Math.Max(1, durationMs * samplesPerSecond / 1000);
         remainingSamples = totalSamples;
         fading = true;
     }
