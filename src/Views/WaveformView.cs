@@ -8,55 +8,38 @@ using NAudio.Wave;
 
 namespace TheBoardOfEarrape.Views;
 
-
-
-
-
-
 public sealed class WaveformView : FrameworkElement
 {
-    
     private const int Slots = 220;
     private readonly float[] peaks;
-    private int writeIndex;       
-    private int staticCount;      
+    private int writeIndex;
+    private int staticCount;
 
-    
     private static readonly Pen CursorPen     = MakeFrozenPen(Color.FromRgb(0xFF, 0x2B, 0xD6), 1.6);
-    
-    
     private static readonly Pen CropStartPen  = MakeFrozenPen(Color.FromRgb(0x39, 0xFF, 0x88), 1.6);
-    
     private static readonly Pen CropEndPen    = MakeFrozenPen(Color.FromRgb(0xFF, 0xA0, 0x3B), 1.6);
     private static readonly Pen CutEdgePen    = MakeFrozenPen(Color.FromRgb(0xFF, 0x3B, 0x5C), 1.8);
     private static readonly Brush DimOverlay  = MakeFrozenBrush(Color.FromArgb(0x8C, 0x06, 0x08, 0x10));
     private static readonly Brush CutOverlay  = MakeFrozenBrush(Color.FromArgb(0xA0, 0xFF, 0x3B, 0x5C));
     private static readonly Brush CutPreviewOverlay = MakeFrozenBrush(Color.FromArgb(0x5A, 0xFF, 0x3B, 0x5C));
     private static readonly Brush GreenHandle = MakeFrozenBrush(Color.FromRgb(0x39, 0xFF, 0x88));
-    
     private static readonly Brush OrangeHandle= MakeFrozenBrush(Color.FromRgb(0xFF, 0xA0, 0x3B));
     private static readonly Brush HitTestBg   = Brushes.Transparent;
 
     private Pen barPen;
     private Pen centerPen;
 
-    
     private enum DragTarget { None, Position, CropStart, CropEnd }
     private DragTarget activeDrag = DragTarget.None;
     private const double MarkerHitTolerance = 12;
     private bool draggingCut;
     private double cutDragOriginPx;
 
-    
-    
     private Rect scissorsIconRect = Rect.Empty;
 
     private const double ScissorsIconSize = 18;
     private static readonly Typeface UiTypeface = new Typeface("Segoe UI Symbol");
 
-    
-
-    
     /// <summary>
     /// Any non-double value coerces to 0, and doubles are held to 0..1. Every marker and the
     /// playhead are stored as fractions of the width.
@@ -83,7 +66,6 @@ public sealed class WaveformView : FrameworkElement
                 null,
                 CoerceClamp));
 
-    
     public double Position
     {
         get => (double)GetValue(PositionProperty);
@@ -97,7 +79,6 @@ public sealed class WaveformView : FrameworkElement
                 null,
                 CoerceClamp));
 
-    
     public double CropStart
     {
         get => (double)GetValue(CropStartProperty);
@@ -111,7 +92,6 @@ public sealed class WaveformView : FrameworkElement
                 null,
                 CoerceClamp));
 
-    
     public double CropEnd
     {
         get => (double)GetValue(CropEndProperty);
@@ -125,7 +105,6 @@ public sealed class WaveformView : FrameworkElement
                 null,
                 CoerceClamp));
 
-    
     public double CutStart
     {
         get => (double)GetValue(CutStartProperty);
@@ -139,28 +118,22 @@ public sealed class WaveformView : FrameworkElement
                 null,
                 CoerceClamp));
 
-    
     public double CutEnd
     {
         get => (double)GetValue(CutEndProperty);
         set => SetValue(CutEndProperty, value);
     }
 
-    
     public WaveformMode Mode { get; private set; } = WaveformMode.Live;
 
-    
-    
-    
     public event System.Action<double>? Seek;
-    
+
     public event System.Action? CutRequested;
-    
 
     public WaveformView()
     {
         peaks = new float[Slots];
-        
+
         // The shadow takes BarColor's value at construction time. Later changes reach it only
         // through OnBarColorChanged.
         var shadow = new System.Windows.Media.Effects.DropShadowEffect
@@ -171,14 +144,13 @@ public sealed class WaveformView : FrameworkElement
             Opacity = 0.85
         };
         this.Effect = shadow;
-        
+
         barPen = MakeBarPen(BarColor);
         centerPen = MakeCenterPen(BarColor);
         SnapsToDevicePixels = true;
         UseLayoutRounding = true;
     }
 
-    
     private static Pen MakeBarPen(Color c)
     {
         var p = new Pen(MakeFrozenBrush(c), 1.6)
@@ -197,9 +169,8 @@ public sealed class WaveformView : FrameworkElement
         if (!this.Dispatcher.CheckAccess()) { this.Dispatcher.BeginInvoke(new Action(() => Push(peak))); return; }
         // In Static mode the buffer holds the file outline, so live pushes are dropped rather than
         // overwriting it.
-        if (Mode != WaveformMode.Live) return;              
+        if (Mode != WaveformMode.Live) return;
 
-        
         peaks[writeIndex] = Math.Clamp(peak, 0f, 1f);
         // This is a ring buffer: writeIndex always points at the oldest slot, the next one to be
         // replaced.
@@ -207,7 +178,6 @@ public sealed class WaveformView : FrameworkElement
         InvalidateVisual();
     }
 
-    
     public void SetLiveMode()
     {
         if (!this.Dispatcher.CheckAccess()) { this.Dispatcher.BeginInvoke(new Action(SetLiveMode)); return; }
@@ -222,9 +192,6 @@ public sealed class WaveformView : FrameworkElement
         InvalidateVisual();
     }
 
-    
-    
-    
     public void SetStaticPeaks(float[] sourcePeaks)
     {
         if (!this.Dispatcher.CheckAccess()) { this.Dispatcher.BeginInvoke(new Action(() => SetStaticPeaks(sourcePeaks))); return; }
@@ -239,10 +206,7 @@ public sealed class WaveformView : FrameworkElement
         InvalidateVisual();
     }
 
-    
     public void Reset() => SetLiveMode();
-
-    
 
     protected override void OnRender(DrawingContext dc)
     {
@@ -250,7 +214,6 @@ public sealed class WaveformView : FrameworkElement
         double h = ActualHeight;
         if (w <= 0 || h <= 0) return;
 
-        
         // Filling with a transparent brush makes the whole area hit-testable. Without it, clicks
         // between bars would fall through to whatever is behind the control.
         dc.DrawRectangle(HitTestBg, null, new Rect(0, 0, w, h));
@@ -262,14 +225,12 @@ public sealed class WaveformView : FrameworkElement
 
         if (Mode == WaveformMode.Live)
         {
-            
-            
             int n = peaks.Length;
             for (int k = 0; k < n; k++)
             {
                 // Starting at writeIndex walks the ring from oldest to newest, so the newest peak
                 // lands at the right edge and the meter scrolls left.
-                int idx = (writeIndex + k) % n;    
+                int idx = (writeIndex + k) % n;
                 float p = peaks[idx];
                 // Near-silent slots are skipped so that the 2 px minimum bar below does not turn
                 // silence into a solid band.
@@ -277,15 +238,13 @@ public sealed class WaveformView : FrameworkElement
 
                 // Dividing by n - 1 puts the first slot at x = 0 and the last at x = w. With 220
                 // slots on a 438 px control the bars sit 2 px apart.
-                double x = k * (w / (n - 1));      
+                double x = k * (w / (n - 1));
                 double bar = Math.Max(2.0, p * amp);
                 dc.DrawLine(barPen, new Point(x, cy - bar), new Point(x, cy + bar));
             }
         }
         else
         {
-            
-            
             int n = staticCount;
             if (n > 1)
             {
@@ -302,22 +261,18 @@ public sealed class WaveformView : FrameworkElement
                 }
             }
 
-            
             double sx = CropStart * w, ex = CropEnd * w;
             if (sx > 0) dc.DrawRectangle(DimOverlay, null, new Rect(0, 0, sx, h));
             if (ex < w) dc.DrawRectangle(DimOverlay, null, new Rect(ex, 0, w - ex, h));
 
-            
             dc.DrawLine(CropStartPen, new Point(sx, 0), new Point(sx, h));
             dc.DrawLine(CropEndPen,   new Point(ex, 0), new Point(ex, h));
             DrawHandle(dc, sx, h, GreenHandle, facingRight: true);
             DrawHandle(dc, ex, h, OrangeHandle,facingRight: false);
 
-            
             double qx = Math.Clamp(Position, 0, 1) * w;
             dc.DrawLine(CursorPen, new Point(qx, 0), new Point(qx, h));
 
-            
             // The icon rect is rebuilt every render, so a click only hits the icon where it was
             // last drawn. When the cut is empty, too narrow or still being dragged, it stays empty
             // and clicks fall through to seek or trim.
@@ -328,13 +283,9 @@ public sealed class WaveformView : FrameworkElement
                 var fill = draggingCut ? CutPreviewOverlay : CutOverlay;
                 dc.DrawRectangle(fill, null, new Rect(cs, 0, Math.Max(1, ce - cs), h));
 
-                
-                
                 dc.DrawLine(CutEdgePen, new Point(cs, 0), new Point(cs, h));
                 dc.DrawLine(CutEdgePen, new Point(ce, 0), new Point(ce, h));
 
-                
-                
                 // Example: an 18 px icon needs a cut of at least 10.8 px before it is drawn.
                 bool wideEnough     = (ce - cs) >= ScissorsIconSize * 0.6;
                 if (!draggingCut && wideEnough)
@@ -343,15 +294,13 @@ public sealed class WaveformView : FrameworkElement
                     // the very start or end.
                     double cx = Math.Clamp((cs + ce) / 2.0 - ScissorsIconSize / 2.0,
                         2, w - ScissorsIconSize - 2);
-                    double cy2 = 2;
-                    scissorsIconRect = new Rect(cx, cy2, ScissorsIconSize, ScissorsIconSize);
+                    scissorsIconRect = new Rect(cx, 2, ScissorsIconSize, ScissorsIconSize);
                     DrawScissorsIcon(dc, scissorsIconRect);
                 }
             }
         }
     }
 
-    
     private static void DrawScissorsIcon(DrawingContext dc, Rect box)
     {
         var bg = new SolidColorBrush(Color.FromArgb(0xDC, 0x0C, 0x06, 0x0C));
@@ -370,11 +319,8 @@ public sealed class WaveformView : FrameworkElement
         double tx = box.Left + (box.Width  - ft.Width)  / 2.0;
         double ty = box.Top  + (box.Height - ft.Height) / 2.0;
         dc.DrawText(ft, new Point(tx, ty));
-    
     }
 
-
-    
     private static Pen MakeCenterPen(Color c)
     {
         // The center line uses the bar color at low alpha, so it stays visible without competing
@@ -409,16 +355,11 @@ public sealed class WaveformView : FrameworkElement
         if (v.Effect is System.Windows.Media.Effects.DropShadowEffect sh) sh.Color = c;
     }
 
-    
-
-    
     private static void DrawHandle(DrawingContext dc, double x, double h, Brush brush, bool facingRight)
     {
-        
         var top = new StreamGeometry();
         using (var gc = top.Open())
         {
-            
             gc.BeginFigure(new Point(x, 0), isFilled: true, isClosed: true);
             gc.LineTo(new Point(x + (facingRight ?  7.0 : -7.0), 0), true, false);
             gc.LineTo(new Point(x, 7.0), true, false);
@@ -426,8 +367,6 @@ public sealed class WaveformView : FrameworkElement
         top.Freeze();
         dc.DrawGeometry(brush, null, top);
 
-        
-        
         var bot = new StreamGeometry();
         using (var gc = bot.Open())
         {
@@ -439,16 +378,11 @@ public sealed class WaveformView : FrameworkElement
         dc.DrawGeometry(brush, null, bot);
     }
 
-    
-
-    
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         if (Mode != WaveformMode.Static) return;
         var pos = e.GetPosition(this);
 
-        
-        
         if (!scissorsIconRect.IsEmpty && scissorsIconRect.Contains(pos))
         {
             CutRequested?.Invoke();
@@ -463,8 +397,6 @@ public sealed class WaveformView : FrameworkElement
         double dStart = Math.Abs(px - xStart);
         double dEnd = Math.Abs(px - xEnd);
 
-        
-        
         // When both markers are within reach, as when they overlap, the start marker wins ties;
         // otherwise the nearer one within 12 px is chosen. A click outside both becomes a seek.
         if (dStart <= MarkerHitTolerance && dStart <= dEnd)
@@ -481,7 +413,6 @@ public sealed class WaveformView : FrameworkElement
         e.Handled = true;
     }
 
-    
     protected override void OnMouseMove(MouseEventArgs e)
     {
         if (Mode != WaveformMode.Static) return;
@@ -507,28 +438,24 @@ public sealed class WaveformView : FrameworkElement
             return;
         }
 
-        
         double w2 = ActualWidth;
         // The hover check for the icon comes before the marker check, so the icon's hand cursor
         // wins where it overlaps a marker.
         if (!scissorsIconRect.IsEmpty && scissorsIconRect.Contains(e.GetPosition(this)))
         {
-            Cursor = System.Windows.Input.Cursors.Hand;  
+            Cursor = System.Windows.Input.Cursors.Hand;
             return;
         }
 
         double xStart = CropStart * w2, xEnd = CropEnd * w2;
         double d1 = Math.Abs(px - xStart);
         double d2 = Math.Abs(px - xEnd);
-        
+
         Cursor = (d1 <= MarkerHitTolerance || d2 <= MarkerHitTolerance)
             ? System.Windows.Input.Cursors.SizeWE
             : System.Windows.Input.Cursors.Hand;
-    
     }
 
-    
-    
     private void ApplyDrag(double xPx)
     {
         double w = Math.Max(1, ActualWidth);
@@ -541,7 +468,6 @@ public sealed class WaveformView : FrameworkElement
                 Seek?.Invoke(n);
                 break;
             case DragTarget.CropStart:
-                
                 // The 0.002 gap keeps the start strictly before the end. If CropEnd is below
                 // 0.002, the upper bound falls below the lower one, and Math.Clamp throws when min
                 // exceeds max.
@@ -555,7 +481,6 @@ public sealed class WaveformView : FrameworkElement
         }
     }
 
-    
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
         if (IsMouseCaptured) ReleaseMouseCapture();
@@ -603,12 +528,6 @@ public sealed class WaveformView : FrameworkElement
         e.Handled = true;
     }
 
-    
-
-    
-    
-    
-    
     public static float[] ComputePeaks(string path, int slots = Slots)
     {
         var result = new float[slots];
@@ -616,8 +535,6 @@ public sealed class WaveformView : FrameworkElement
         {
             using var reader = new AudioFileReader(path);
 
-            
-            
             // AudioFileReader yields 32-bit float samples, so byte length divided by four gives
             // the sample count across all channels interleaved. Channels are not separated; each
             // slot's peak covers every channel.
@@ -630,7 +547,6 @@ public sealed class WaveformView : FrameworkElement
             // sample per slot and leaves the later slots at zero.
             long samplesPerSlot = Math.Max(1, totalSamples / slots);
 
-            
             float[] buf = new float[16 * 1024];
             int slot = 0;
             long countInSlot = 0;
