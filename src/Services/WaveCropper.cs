@@ -160,7 +160,7 @@ public static class WaveCropper
             // Sample counts here are interleaved values, not frames: 10 s of 44,100 Hz stereo
             // gives 882,000. TotalTime may be an estimate, so this count can differ slightly from
             // what Read actually returns.
-            var totalSampleCount = (long)((total.TotalSeconds) * fmt.SampleRate * fmt.Channels);
+            var totalSampleCount = (long)(total.TotalSeconds * fmt.SampleRate * fmt.Channels);
             var startSample = (long)(totalSampleCount * startFraction);
             var endSample   = (long)(totalSampleCount * endFraction);
             // Rounding to a multiple of the channel count keeps cut points on frame boundaries so
@@ -277,7 +277,7 @@ public static class WaveCropper
             }
 
             var fmt = samples.WaveFormat;
-            var totalSampleCount = (long)((total.TotalSeconds) * fmt.SampleRate * fmt.Channels);
+            var totalSampleCount = (long)(total.TotalSeconds * fmt.SampleRate * fmt.Channels);
             var startSample = (long)(totalSampleCount * startFraction);
             var endSample   = (long)(totalSampleCount * endFraction);
             startSample -= startSample % fmt.Channels;
