@@ -9,8 +9,7 @@ namespace TheBoardOfEarrape;
 public partial class App : Application
 {
     // Crash / fatal-error log.
-    private static readonly string LogDir =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TheBoardOfEarrape");
+    private static readonly string LogDir = ConfigService.DataDir;
     private static readonly string CrashLog = Path.Combine(LogDir, "crash.log");
 
     public App()

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         {
             if (!string.IsNullOrEmpty(vm.LastRecordingPath))
             {
-                var peaks = WaveformView.ComputePeaks(vm.LastRecordingPath, 220);
+                var peaks = WaveformView.ComputePeaks(vm.LastRecordingPath);
                 Waveform.SetStaticPeaks(peaks);
             }
         };
@@ -107,9 +107,9 @@ public partial class MainWindow : Window
             case nameof(MainViewModel.LastRecordingPath):
                 if (vm.HasRecording && !string.IsNullOrEmpty(vm.LastRecordingPath))
                 {
-                    // Reduces the recording to 220 peaks, the same count used by the refresh
-                    // callback.
-                    var peaks = WaveformView.ComputePeaks(vm.LastRecordingPath, 220);
+                    // Reduces the recording to one peak per waveform slot, as the refresh callback
+                    // does.
+                    var peaks = WaveformView.ComputePeaks(vm.LastRecordingPath);
                     Waveform.SetStaticPeaks(peaks);
                 }
                 break;
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
 
     private void OnRecorderDragOver(object sender, DragEventArgs e)
     {
-        if (e.Data.GetDataPresent("TheBoardOfEarrape.PadSwap"))
+        if (e.Data.GetDataPresent(PadButtonView.PadSwapDragFormat))
         {
             e.Effects = DragDropEffects.Copy;
             e.Handled = true;
@@ -209,10 +209,10 @@ public partial class MainWindow : Window
 
     private void OnRecorderDrop(object sender, DragEventArgs e)
     {
-        if (!e.Data.GetDataPresent("TheBoardOfEarrape.PadSwap"))
+        if (!e.Data.GetDataPresent(PadButtonView.PadSwapDragFormat))
             return;
 
-        var idStr = e.Data.GetData("TheBoardOfEarrape.PadSwap") as string;
+        var idStr = e.Data.GetData(PadButtonView.PadSwapDragFormat) as string;
         if (idStr == null) return;
         // Drops whose payload is not a GUID string are ignored and left unhandled.
         if (!System.Guid.TryParse(idStr, out var slotId)) return;

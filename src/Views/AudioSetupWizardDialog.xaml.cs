@@ -43,7 +43,7 @@ namespace TheBoardOfEarrape.Views
         private float micRawPeak;
         private float boardRawPeak;
 
-        // Playback engine - lives alive in the Tune step so sliders can drive it live.
+        // Playback engine - kept alive in the Tune step so sliders can drive it live.
         private AudioFileReader? micReader;
         private AudioFileReader? boardReader;
         private WasapiOut? playbackOut;
@@ -260,7 +260,7 @@ namespace TheBoardOfEarrape.Views
 
                 // Both recordings are conformed to 48 kHz stereo float because
                 // MixingSampleProvider requires every input to match the mixer's format.
-                var target = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+                var target = AudioEngine.Format;
                 var micAdapted = ConformToMaster(micReader, target);
                 var boardAdapted = ConformToMaster(boardReader, target);
 

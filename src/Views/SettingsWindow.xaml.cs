@@ -184,7 +184,7 @@ namespace TheBoardOfEarrape.Views
         /// </summary>
         public int MaxRows => licenseValid ? 16 : 4;
 
-        public int MaxCols => 8;
+        public int MaxCols => MainViewModel.MaxCols;
 
         public bool GridLocked => !licenseValid;
 
@@ -694,7 +694,7 @@ namespace TheBoardOfEarrape.Views
         }
 
         private void OnOpenCableDownload(object sender, RoutedEventArgs e) =>
-            OpenUrl("https://vb-audio.com/Cable/");
+            OpenUrl(VirtualCableDetector.DownloadUrl);
 
         private void OnOpenMelnebex(object sender, RoutedEventArgs e) =>
             OpenUrl("https://melnebex.nl");
