@@ -175,8 +175,7 @@ public partial class PadConfigDialog : Window, INotifyPropertyChanged
             {
                 // The hex comes from the button Tag; if it cannot be parsed, the current color
                 // stays.
-                var c = (Color)ColorConverter.ConvertFromString(hex);
-                PreviewColor = c;
+                PreviewColor = (Color)ColorConverter.ConvertFromString(hex);
             }
             catch { }
         }

@@ -295,8 +295,7 @@ public partial class RecordingAssignDialog : Window, INotifyPropertyChanged
         if (string.IsNullOrEmpty(input)) return "";
         var invalid = System.IO.Path.GetInvalidFileNameChars();
         // Characters are dropped, not replaced, so "a:b" becomes "ab".
-        var sanitized = new string(input.Where(c => !invalid.Contains(c)).ToArray());
-        return sanitized;
+        return new string(input.Where(c => !invalid.Contains(c)).ToArray());
     }
 
     // Standard MVVM plumbing.

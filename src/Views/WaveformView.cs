@@ -136,14 +136,13 @@ public sealed class WaveformView : FrameworkElement
 
         // The shadow takes BarColor's value at construction time. Later changes reach it only
         // through OnBarColorChanged.
-        var shadow = new System.Windows.Media.Effects.DropShadowEffect
+        Effect = new System.Windows.Media.Effects.DropShadowEffect
         {
             BlurRadius = 14,
             ShadowDepth = 0,
             Color = BarColor,
             Opacity = 0.85
         };
-        this.Effect = shadow;
 
         barPen = MakeBarPen(BarColor);
         centerPen = MakeCenterPen(BarColor);
