@@ -143,14 +143,7 @@ namespace TheBoardOfEarrape.Views
             try { StartCapture(); }
             catch (Exception ex)
             {
-                try { micCapture?.Dispose(); } catch { }
-                try { boardCapture?.Dispose(); } catch { }
-                try { micWriter?.Dispose(); } catch { }
-                try { boardWriter?.Dispose(); } catch { }
-                micCapture = null;
-                boardCapture = null;
-                micWriter = null;
-                boardWriter = null;
+                CloseCapture();
                 EngineWarning = LocalizationService.T("MixCheck.CaptureFailedFmt", ex.Message);
                 StepRecord.Visibility = Visibility.Collapsed;
                 StepIntro.Visibility = Visibility.Visible;
@@ -220,15 +213,27 @@ namespace TheBoardOfEarrape.Views
 
         private void OnStopEarly(object sender, RoutedEventArgs e) => FinishRecording();
 
+        private void FinishRecording()
+        {
+            tickTimer?.Stop();
+            tickTimer = null;
+            CloseCapture();
+
+            StepRecord.Visibility = Visibility.Collapsed;
+            StepTune.Visibility = Visibility.Visible;
+            StepLabel.Text = LocalizationService.T("MixCheck.Step3Of3");
+            ApplyBtn.IsEnabled = true;
+
+            StartPlayback();
+        }
+
         /// <summary>
         /// Capture must be stopped and disposed before the writers are disposed, so no
         /// DataAvailable callback writes to a closed file; disposing the writers finalizes the WAV
         /// headers that AudioFileReader needs.
         /// </summary>
-        private void FinishRecording()
+        private void CloseCapture()
         {
-            tickTimer?.Stop();
-            tickTimer = null;
             try { micCapture?.StopRecording(); } catch { }
             try { boardCapture?.StopRecording(); } catch { }
             try { micCapture?.Dispose(); } catch { }
@@ -239,13 +244,6 @@ namespace TheBoardOfEarrape.Views
             try { boardWriter?.Dispose(); } catch { }
             micWriter = null;
             boardWriter = null;
-
-            StepRecord.Visibility = Visibility.Collapsed;
-            StepTune.Visibility = Visibility.Visible;
-            StepLabel.Text = LocalizationService.T("MixCheck.Step3Of3");
-            ApplyBtn.IsEnabled = true;
-
-            StartPlayback();
         }
 
         private void StartPlayback()
@@ -414,12 +412,7 @@ namespace TheBoardOfEarrape.Views
             // Tear down any live engines even if the user hits ESC / window X mid-wizard.
             tickTimer?.Stop(); tickTimer = null;
             countdownTimer?.Stop(); countdownTimer = null;
-            try { micCapture?.StopRecording(); } catch { }
-            try { boardCapture?.StopRecording(); } catch { }
-            try { micCapture?.Dispose(); } catch { }
-            try { boardCapture?.Dispose(); } catch { }
-            try { micWriter?.Dispose(); } catch { }
-            try { boardWriter?.Dispose(); } catch { }
+            CloseCapture();
             StopPlayback();
             try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, recursive: true); } catch { }
         }
