@@ -648,13 +648,7 @@ namespace TheBoardOfEarrape.Views
 
         private void OnCancel(object sender, RoutedEventArgs e)
         {
-            CancelCapture();
-            CancelMidiCapture();
-            // Restores the culture that was switched live by SelectedLanguage.
-            if (SelectedLanguage != initialLanguage)
-                LocalizationService.SetCulture(initialLanguage);
-            // Undoes any MIDI device opened or closed while the dialog was open.
-            main.ApplyMidiConfig();
+            UndoLiveChanges();
             DialogResult = false;
             Close();
         }
@@ -664,15 +658,20 @@ namespace TheBoardOfEarrape.Views
             // The title bar's close button leaves DialogResult unset; it cancels like the Cancel
             // button, so no capture handler stays on the live services and the live language and
             // MIDI device go back to the saved ones.
-            if (DialogResult == null)
-            {
-                CancelCapture();
-                CancelMidiCapture();
-                if (SelectedLanguage != initialLanguage)
-                    LocalizationService.SetCulture(initialLanguage);
-                main.ApplyMidiConfig();
-            }
+            if (DialogResult == null) UndoLiveChanges();
             base.OnClosing(e);
+        }
+
+        /// <summary>Ends the captures and takes back what the dialog changed before Apply.</summary>
+        private void UndoLiveChanges()
+        {
+            CancelCapture();
+            CancelMidiCapture();
+            // Restores the culture that was switched live by SelectedLanguage.
+            if (SelectedLanguage != initialLanguage)
+                LocalizationService.SetCulture(initialLanguage);
+            // Undoes any MIDI device opened or closed while the dialog was open.
+            main.ApplyMidiConfig();
         }
 
         /// <summary>Opens the mix-check / wizard window (non-modal).</summary>
